@@ -8,6 +8,7 @@ using Encore.DataContainers.Security;
 using Encore.DataContainers.SqlContainers;
 using Encore.DI;
 using RI.Encore.Web.Containers.ScheduleMgmt;
+using Action = RI.Encore.Web.Containers.ScheduleMgmt.Action;
 
 #endregion Using Directives
 

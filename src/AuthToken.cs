@@ -1,0 +1,7 @@
+namespace Encore.DataContainers.Security
+{
+    public class AuthToken
+    {
+        public string Value { get; set; }
+    }
+}
